@@ -1,0 +1,8 @@
+namespace priveRia.Communication
+{
+    public enum CanIDType
+    {
+        STANDARD,
+        EXTENDED
+    }
+}

@@ -1,0 +1,9 @@
+namespace priveRia.Flash
+{
+    public enum DiagnosticMessageState
+    {
+        Neutral,
+        Positive,
+        Negative
+    }
+}

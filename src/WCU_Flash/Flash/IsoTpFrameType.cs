@@ -1,0 +1,8 @@
+namespace WCU_Flash.Flash
+{
+    public enum IsoTpFrameType
+    {
+        FirstFrame,
+        ConsecutiveFrame
+    }
+}

@@ -1,0 +1,93 @@
+using priveRia.Communication;
+using priveRia.Flash;
+using priveRia.Model;
+using System.Threading;
+using Xunit;
+
+namespace WCU_Flash.Tests
+{
+    public class PcanFlashTests
+    {
+        [Fact]
+        public void TwoUnitsInOneRun_BothEndGreen()
+        {
+            (int exitCode, string output) = Samples.Run("PCAN", "51", "500K", "18DB33F1", Samples.Application, Samples.Driver, "18DA10F1:18DAF110", "7E0:7E8");
+
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Progress: 100 %", output);
+            Assert.Contains("1\tGreen\t1\t0", output);
+            Assert.Contains("2\tGreen\t1\t0", output);
+        }
+
+        [Fact]
+        public void AUnitThatNothingAnswers_EndsRed_AndTheUnitAfterItGreen()
+        {
+            (int exitCode, string output) = Samples.Run("PCAN", "51", "500K", "7DF", Samples.Application, Samples.Driver, "700:708", "7E1:7E9");
+
+            Assert.Equal(1, exitCode);
+            Assert.Contains("1\tRed\t0\t1", output);
+            Assert.Contains("2\tGreen\t1\t0", output);
+        }
+
+        [Fact]
+        public void StopFlashDuringARun_EndsItWithTheUnflashedUnitsRed()
+        {
+            ViewModel viewModel = new ViewModel();
+            FlashHandler flashHandler = NewFlashHandler(viewModel);
+            flashHandler.OnProgrammingInfoUpdated += (sender, e) =>
+            {
+                if (e.Info.Message == "Transfer Data")
+                {
+                    flashHandler.StopFlash();
+                }
+            };
+
+            FlashUntilAdminModeIsOff(flashHandler, viewModel);
+
+            Assert.All(viewModel.MuxDevices, unit => Assert.Equal(("Red", 0, 1), (unit.FlashingStatus, unit.SuccessCounter, unit.FailCounter)));
+        }
+
+        [Fact]
+        public void AdminMode_RepeatsTheRunUntilItIsSwitchedOff()
+        {
+            ViewModel viewModel = new ViewModel { IsAdminModeEnabled = true };
+            FlashHandler flashHandler = NewFlashHandler(viewModel);
+            int rounds = 0;
+            flashHandler.OnUploadFinished += (sender, e) => viewModel.IsAdminModeEnabled = ++rounds < 2;
+
+            FlashUntilAdminModeIsOff(flashHandler, viewModel);
+
+            Assert.All(viewModel.MuxDevices, unit => Assert.Equal(("Green", 2, 0), (unit.FlashingStatus, unit.SuccessCounter, unit.FailCounter)));
+        }
+
+        /// <summary>
+        /// Two ready units on the PCAN stand-in, joined as the start joins them.
+        /// </summary>
+        private static FlashHandler NewFlashHandler(ViewModel viewModel)
+        {
+            viewModel.MuxDevices.Add(new MuxDevice { Address = 1, RequestId = 0x7E2, ResponseId = 0x7EA, IsReady = true });
+            viewModel.MuxDevices.Add(new MuxDevice { Address = 2, RequestId = 0x7E3, ResponseId = 0x7EB, IsReady = true });
+            viewModel.IsPcanSelected = true;
+            FlashHandler flashHandler = new FlashHandler(new CanHandler(), viewModel);
+            flashHandler.SetCanDevice(CanDevice.PCAN);
+            flashHandler.SetComportName("51");
+            flashHandler.SetCanBaudrate("500K");
+            flashHandler.canPhyAddress = 0x7DF;
+            Assert.True(flashHandler.ParseFile(Samples.Application) && flashHandler.ParseFile(Samples.Driver));
+            return flashHandler;
+        }
+
+        private static void FlashUntilAdminModeIsOff(FlashHandler flashHandler, ViewModel viewModel)
+        {
+            AutoResetEvent uploadFinished = new AutoResetEvent(false);
+            flashHandler.OnUploadFinished += (sender, e) => uploadFinished.Set();
+            flashHandler.StartFlash();
+            do
+            {
+                Assert.True(uploadFinished.WaitOne(60000));
+            }
+            while (viewModel.IsAdminModeEnabled);
+            flashHandler.StopFlash();
+        }
+    }
+}
