@@ -83,7 +83,7 @@ namespace priveRia.Flash
 
         /// <summary>
         /// The seed reply is the first frame of a multi-frame answer. GetFlowControlOfRequestSeed
-        /// must be sent next so the unit releases the remaining frames.
+        /// must be sent next so the unit releases the remaining frames; it waits for the last one.
         /// </summary>
         public static Message GetRequestSeed(uint reqId, uint responseId)
         {
@@ -98,7 +98,7 @@ namespace priveRia.Flash
         {
             return new Message(
                 CanUtils.CreateTalreTorMessage(reqId, "300A0A"),
-                TransmitType.ResponseNotNecessary,
+                TransmitType.ResponseNecessary,
                 CanUtils.CreateTalreTorMessage(responseId, "10226701")
                 );
         }

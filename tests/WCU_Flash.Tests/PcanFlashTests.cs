@@ -1,6 +1,8 @@
 using priveRia.Communication;
 using priveRia.Flash;
 using priveRia.Model;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -58,6 +60,39 @@ namespace WCU_Flash.Tests
             FlashUntilAdminModeIsOff(flashHandler, viewModel);
 
             Assert.All(viewModel.MuxDevices, unit => Assert.Equal(("Green", 2, 0), (unit.FlashingStatus, unit.SuccessCounter, unit.FailCounter)));
+        }
+
+        [Fact]
+        public void AUnitThatRefusesTheKey_EndsRedWithoutBeingReportedUnlocked()
+        {
+            ViewModel viewModel = new ViewModel();
+            FlashHandler flashHandler = NewFlashHandler(viewModel);
+            List<string> rows = new List<string>();
+            int sentSinceUnlockStarted = -1;
+            flashHandler.OnProgrammingInfoUpdated += (sender, e) =>
+            {
+                rows.Add(e.Info.Message);
+                if (e.Info.Message == "Unlock ECU (Security Access)" && rows.Count(row => row == e.Info.Message) == 1)
+                {
+                    sentSinceUnlockStarted = 0;
+                }
+            };
+            // Once the first unit's seed request and flow control are answered, one seed byte is
+            // changed, so the key made from it does not fit.
+            flashHandler.OnCANMessageTransmitted += (sender, e) =>
+            {
+                if (sentSinceUnlockStarted >= 0 && ++sentSinceUnlockStarted == 2)
+                {
+                    FlashHandler._aesSeedKey.mcuRawData[0] ^= 0xFF;
+                    sentSinceUnlockStarted = -1;
+                }
+            };
+
+            FlashUntilAdminModeIsOff(flashHandler, viewModel);
+
+            Assert.Equal(("Red", 0, 1), (viewModel.MuxDevices[0].FlashingStatus, viewModel.MuxDevices[0].SuccessCounter, viewModel.MuxDevices[0].FailCounter));
+            Assert.Equal(("Green", 1, 0), (viewModel.MuxDevices[1].FlashingStatus, viewModel.MuxDevices[1].SuccessCounter, viewModel.MuxDevices[1].FailCounter));
+            Assert.Single(rows, "ECU Unlocked");
         }
 
         /// <summary>
