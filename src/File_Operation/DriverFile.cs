@@ -29,13 +29,15 @@ namespace priveRia.File_Operation
 
             try
             {
-                var sr = new StreamReader(Filename);
+                using var sr = new StreamReader(Filename);
                 var data = "";
                 while ((data = sr.ReadLine()) != null)
                 {
-                    // End-of-file, extended linear address and start linear address records are
-                    // skipped, so only the 4-digit record address is used.
+                    // End-of-file, extended segment and linear address and start segment and
+                    // linear address records are skipped, so only the 4-digit record address is used.
                     if (!data.Substring(7, 2).Equals("01")
+                        && !data.Substring(7, 2).Equals("02")
+                        && !data.Substring(7, 2).Equals("03")
                         && !data.Substring(7, 2).Equals("04")
                         && !data.Substring(7, 2).Equals("05"))
                     {

@@ -27,7 +27,7 @@ namespace priveRia.File_Operation
             }
             try
             {
-                var sr = new StreamReader(Filename);
+                using var sr = new StreamReader(Filename);
                 var data = "";
                 while ((data = sr.ReadLine()) != null)
                 {

@@ -31,6 +31,27 @@ namespace WCU_Flash.Tests
         }
 
         [Fact]
+        public void ParseFile_KeepsSegmentAddressRecordsOfTheDriverImageOutOfItsData()
+        {
+            FlashHandler flashHandler = new FlashHandler(new CanHandler(), new ViewModel());
+            string withSegmentRecords = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".hex");
+            // An extended segment address (02) and a start segment address (03) record.
+            File.WriteAllLines(withSegmentRecords, new[] { ":020000021000EC", ":0400000300001000E9" }.Concat(File.ReadAllLines(Samples.Driver)));
+
+            try
+            {
+                Assert.True(flashHandler.ParseFile(withSegmentRecords));
+            }
+            finally
+            {
+                File.Delete(withSegmentRecords);
+            }
+
+            Assert.Equal(192, flashHandler.driverFile.Segments.Single().DataLength);
+            Assert.Equal("84be", flashHandler.driverFile.Checksum);
+        }
+
+        [Fact]
         public void ParseFile_RefusesABrokenImageWithANegativeRow()
         {
             FlashHandler flashHandler = new FlashHandler(new CanHandler(), new ViewModel());
