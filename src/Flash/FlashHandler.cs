@@ -136,7 +136,18 @@ namespace priveRia.Flash
 
         public void StartFlash()
         {
-            CanHandler.StartConnection();
+            // An adapter that does not open ends the run, and admin mode with it.
+            try
+            {
+                CanHandler.StartConnection();
+            }
+            catch (Exception ex)
+            {
+                InformProgrammingInfoEventSubscribers(timer.Elapsed, "Start Communication Failed:" + ex.Message, DiagnosticMessageState.Negative);
+                _viewModel.IsAdminModeEnabled = false;
+                InformUploadFinishedEventSubscribers(true);
+                return;
+            }
 
             // Background thread, so an unfinished flash does not keep the process alive on exit.
             flashThread = new Thread(this.FlashWorker) { IsBackground = true };
@@ -369,10 +380,10 @@ namespace priveRia.Flash
             foreach (FileSegment segment in file.Segments)
             {
                 int msgCounterDeviceMax = 0x92;
-                // Number of packages in the segment. For example, if MaxLastPackageSize were 1024
-                // and DataLength 2304, this gives 2304 / 1024 + 1 = 3 packages, and the last one
-                // carries the remaining 256 bytes.
-                int lastPackageLength = segment.DataLength / FlashProtocol.MaxLastPackageSize + 1;
+                // Number of packages in the segment, rounded up. For example, if MaxLastPackageSize
+                // were 1024 and DataLength 2304, this gives 3 packages, and the last one carries the
+                // remaining 256 bytes; 2048 bytes give 2 full packages.
+                int lastPackageLength = (segment.DataLength + FlashProtocol.MaxLastPackageSize - 1) / FlashProtocol.MaxLastPackageSize;
                 int messageLenghtTotal = 0x402;
                 int msgCounterFc = 0, messageLenghtTotalCounter = 0;
                 int lastpackagecounter = 1;
@@ -405,11 +416,11 @@ namespace priveRia.Flash
                     TransmitMessage(requestDownload, true, 10, RESPONSE_TIMEOUT);
                 }
 
-                // Length of the last package's transfer request: the remainder of the data plus
+                // Length of the last package's transfer request: the data of the last package plus
                 // two bytes. The two bytes are the "36" and block-counter bytes written ahead of
                 // the data. With the example above this is 256 + 2 = 258. Full packages use 0x402,
                 // which is 1024 + 2 on the same rule.
-                lastpacketlength = (segment.DataLength % FlashProtocol.MaxLastPackageSize) + 2;
+                lastpacketlength = (segment.DataLength - 1) % FlashProtocol.MaxLastPackageSize + 1 + 2;
 
                 try
                 {
@@ -506,9 +517,10 @@ namespace priveRia.Flash
                 }
                 catch (Exception ex)
                 {
-                    // An exception inside the package loop is only written to the console. The
-                    // transfer exit and checksum steps below still run.
+                    // An exception inside the package loop is written to the console and ends the
+                    // upload, so the unit fails before transfer exit and checksum.
                     Console.WriteLine("Ex : " + ex.Message);
+                    throw;
                 }
                 InformProgrammingInfoEventSubscribers(timer.Elapsed, "Request Transfer Exit");
                 // 1000 ms pause after the transfer exit response, before the next segment or the
@@ -611,8 +623,9 @@ namespace priveRia.Flash
                 case MessageType.Single:
 
                     // These prefixes release the waiter whatever response CurrentMessage expects.
-                    // Any in-flight step counts them as an answer.
-                    if (message.HexStringData.StartsWith("0571010304"))
+                    // Any in-flight step counts them as an answer; a routine answer only when it
+                    // reports success (00).
+                    if (message.HexStringData.StartsWith("057101030400"))
                     {
                         responseReceivedWaitHandle.Set();
                         return;

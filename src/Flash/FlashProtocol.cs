@@ -55,7 +55,7 @@ namespace priveRia.Flash
             return new Message(
                 CanUtils.CreateTalreTorMessage(reqId, "028582"),
                 TransmitType.ResponseNotNecessary,
-                CanUtils.CreateTalreTorMessage(responseId, "022882")
+                CanUtils.CreateTalreTorMessage(responseId, "02C582")
                 );
         }
 

@@ -126,7 +126,8 @@ namespace priveRia.HardwareDriver
             TPCANMsg CANMsg;
             TPCANTimestamp CANTimeStamp;
             TPCANStatus stsResult = PCANBasic.Read(m_PcanHandle, out CANMsg, out CANTimeStamp);
-            if (stsResult != TPCANStatus.PCAN_ERROR_QRCVEMPTY)
+            // Only a frame read without error is queued.
+            if (stsResult == TPCANStatus.PCAN_ERROR_OK)
             {
                 TALRETORMessage talreTorMessageReceived = new TALRETORMessage();
 
@@ -160,10 +161,13 @@ namespace priveRia.HardwareDriver
                 talreTorMessageReceived.channel = 0;
 
                 // _pausePushing only affects this polling path. Frames read through the timer are
-                // always queued.
+                // always queued. The queue's SyncRoot is the lock the timer path holds as well.
                 if (talreTorMessageReceived != null && !_pausePushing)
                 {
-                    IncomingMessageQueue.Enqueue(talreTorMessageReceived);
+                    lock (((System.Collections.ICollection)IncomingMessageQueue).SyncRoot)
+                    {
+                        IncomingMessageQueue.Enqueue(talreTorMessageReceived);
+                    }
                 }
             }
             return stsResult;
@@ -414,8 +418,7 @@ namespace priveRia.HardwareDriver
 
         public TPCANStatus GetStatus()
         {
-            // This queries handle 0, not m_PcanHandle.
-            return PCANBasic.GetStatus(0);
+            return PCANBasic.GetStatus(m_PcanHandle);
         }
 
         private void timerReceive_Elapsed(object sender, EventArgs e)

@@ -68,8 +68,8 @@ namespace priveRia.HardwareDriver
         }
 
         /// <summary>
-        /// Compares DLC, ID and the first data[0] + 1 bytes, where data[0] holds a payload length.
-        /// data[0] above 7 reads past an 8-byte array.
+        /// Compares DLC, ID and the first data[0] + 1 bytes, where data[0] holds a payload length,
+        /// at most the whole data array.
         /// </summary>
         public bool EqualsFlash(object obj)
         {
@@ -82,7 +82,7 @@ namespace priveRia.HardwareDriver
             if (otherTalreTorMessage.id != this.id)
                 return false;
             //For flash app, first data is length of message
-            for (int i = 0; i < otherTalreTorMessage.data[0] + 1; i++)
+            for (int i = 0; i < System.Math.Min(otherTalreTorMessage.data[0] + 1, otherTalreTorMessage.data.Length); i++)
             {
                 if (otherTalreTorMessage.data[i] != this.data[i])
                     return false;
@@ -92,13 +92,13 @@ namespace priveRia.HardwareDriver
         }
         /// <summary>
         /// Two messages are equal when their ID, DLC and first dlc data bytes match. Timestamp,
-        /// channel and type are ignored. GetHashCode stays reference-based, so equal messages can
-        /// hash differently in sets and dictionaries.
+        /// channel and type are ignored. GetHashCode uses ID and DLC, so equal messages hash alike.
         /// </summary>
         public override bool Equals(object obj)
         {
             TALRETORMessage otherTalreTorMessage = obj as TALRETORMessage;
-
+            if (otherTalreTorMessage == null)
+                return false;
 
             // Timestamp cannot be used because it will take a lot of time
             if (otherTalreTorMessage.dlc != this.dlc)
@@ -135,7 +135,7 @@ namespace priveRia.HardwareDriver
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return System.HashCode.Combine(id, dlc);
         }
 
         /// <summary>

@@ -92,7 +92,7 @@ namespace priveRia.HardwareDriver
         }
         /// <summary>
         /// Applies the serial settings and opens the port. If the settings throw, the port is left
-        /// closed without any error being reported.
+        /// closed without any error being reported; a port that does not open throws.
         /// </summary>
         public void Initialize()
         {
@@ -113,7 +113,7 @@ namespace priveRia.HardwareDriver
             }
             catch (Exception ex)
             {
-
+                throw;
             }
         }
         /// <summary>
@@ -207,14 +207,14 @@ namespace priveRia.HardwareDriver
 
 
         /// <summary>
-        /// Moves whatever bytes are waiting into the raw queue as one chunk. A zero-length read
-        /// still enqueues an empty array.
+        /// Moves whatever bytes are waiting into the raw queue as one chunk, cut to the bytes
+        /// actually read. A zero-length read still enqueues an empty array.
         /// </summary>
         private void ReadComportBuffer()
         {
             int length = _serialPort.BytesToRead;
             byte[] inBuffer = new byte[length];
-            _serialPort.Read(inBuffer, 0, length);
+            Array.Resize(ref inBuffer, _serialPort.Read(inBuffer, 0, length));
             // Counts 0x58 bytes as received frames. Payload or timestamp bytes equal to 0x58 are
             // counted too, so the count is approximate.
             foreach (byte b in inBuffer)
@@ -360,8 +360,9 @@ namespace priveRia.HardwareDriver
                 // buffer is written, so there is always at least one trailing zero byte.
                 byte[] transmitArray = new byte[23]; //2+4+1+1+2+(dlc)+3
                 SendMessageRoutine(transmitArray, message);
-                if (_serialPort.IsOpen)
-                    _serialPort.Write(transmitArray, 0, transmitArray.Length);
+                if (!_serialPort.IsOpen)
+                    return false;
+                _serialPort.Write(transmitArray, 0, transmitArray.Length);
                 return true;
             }
             catch (Exception ex)
@@ -545,6 +546,7 @@ namespace priveRia.HardwareDriver
                                             {
                                                 CANMesg_Identifier.frameType = "INVALID PACKAGE ON ERROR FRAME";
                                                 pushMsg(CANMesg_Identifier);
+                                                CANMesg_Identifier = new TALRETORMessage { id = 0x58, dlc = 4 };
                                             }
                                             byte tRNbyte = inbuffer[i + 2];
                                             byte rYCbyte = inbuffer[i + 3];
@@ -644,7 +646,8 @@ namespace priveRia.HardwareDriver
                                             // sub-timestamp, bytes 9..12 a main timestamp, byte 13
                                             // the DLC, and the data starts at byte 14.
                                             remainingQArray = null;
-                                            if (inbuffer[i + packetLen - 1] != 0x14)
+                                            // A zero packet length has no terminator of its own.
+                                            if (packetLen == 0 || inbuffer[i + packetLen - 1] != 0x14)
                                             {
                                                 // A wrong terminator exits the whole method, as the
                                                 // checksum failure does.
@@ -759,12 +762,12 @@ namespace priveRia.HardwareDriver
 
 
                                     }
-                                    else
-                                        if (i + 1 == inbuffer.Length)
-                                    {
-                                        remainingQArray = new byte[1];
-                                        remainingQArray[0] = 0x58;
-                                    }
+                                }
+                                // A marker as the chunk's last byte is kept for the next chunk.
+                                else if (inbuffer[i] == 0x58)
+                                {
+                                    remainingQArray = new byte[1];
+                                    remainingQArray[0] = 0x58;
                                 }
                             }
                         }

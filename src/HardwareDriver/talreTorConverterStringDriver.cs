@@ -48,9 +48,9 @@ namespace priveRia.HardwareDriver
         System.Timers.Timer timerReceive;
         /// <summary>
         /// Only ever waited on with a 10 ms timeout. It acts as the poll interval of the merge
-        /// loop, because nothing in this file calls Set on it.
+        /// loop, because nothing in this file calls Set on it. It exists before the port opens.
         /// </summary>
-        private readonly AutoResetEvent _AREvt;
+        private readonly AutoResetEvent _AREvt = new AutoResetEvent(false);
         public talreTorConverterStringDriver(string comportName, string canBaudRate)
         {
             _portName = comportName;
@@ -59,11 +59,10 @@ namespace priveRia.HardwareDriver
             incomingMessageQueue = new ConcurrentQueue<TALRETORMessage>();
 
             charReceivedDequeueMessage = new ConcurrentQueue<char>();
-            // Open subscribes this handler as well, so after construction ReadMessageEventHandler
-            // runs twice per DataReceived event.
+            // Open subscribes this handler again only after taking this subscription off, so
+            // ReadMessageEventHandler runs once per DataReceived event.
             _serialPort.DataReceived += ReadMessageEventHandler;
             Initialize();
-            _AREvt = new AutoResetEvent(false);
         }
 
 
@@ -124,7 +123,7 @@ namespace priveRia.HardwareDriver
             }
             catch (Exception ex)
             {
-
+                throw;
             }
         }
         private string ConvertCanBaudRateString(string canBaudRate)
@@ -143,6 +142,7 @@ namespace priveRia.HardwareDriver
                 _serialPort.PortName = _portName;
                 _serialPort.StopBits = _stopBits;
                 _serialPort.ReadBufferSize = _readBufferSize;
+                _serialPort.DataReceived -= ReadMessageEventHandler;
                 _serialPort.DataReceived += ReadMessageEventHandler;
 
             }
@@ -178,10 +178,10 @@ namespace priveRia.HardwareDriver
                     charReceivedDequeueMessage.Enqueue(item);
                 }
                 // The merge loop is started lazily on the first received data and runs for the
-                // life of the object.
+                // life of the object, on a background thread that does not keep the process alive.
                 if (mergeSplittedDataThread == null)
                 {
-                    mergeSplittedDataThread = new Thread(MergeSplittedData);
+                    mergeSplittedDataThread = new Thread(MergeSplittedData) { IsBackground = true };
                     mergeSplittedDataThread.Start();
                 }
             }
@@ -225,7 +225,14 @@ namespace priveRia.HardwareDriver
                             if (tempChar == '>' && receivedDataCount != 0)
                             {
                                 messageFragmentDictionary[receivedDataCount] += tempChar;
-                                HandleTALRETORMessage(messageFragmentDictionary[receivedDataCount]);
+                                // A frame whose handling fails is dropped; the loop goes on.
+                                try
+                                {
+                                    HandleTALRETORMessage(messageFragmentDictionary[receivedDataCount]);
+                                }
+                                catch (Exception ex)
+                                {
+                                }
                                 messageFragmentDictionary.Remove(receivedDataCount);
                                 receivedDataCount--;
                             }
@@ -241,7 +248,8 @@ namespace priveRia.HardwareDriver
         }
         public void HandleTALRETORMessage(string message)
         {
-            if (message.Contains("C,CAN1"))
+            // The configure echo and anything else that is not a received frame are not queued.
+            if (message.Contains("C,CAN1") || !message.StartsWith("<R,"))
             {
                 return;
             }
@@ -280,14 +288,14 @@ namespace priveRia.HardwareDriver
         }
 
         /// <summary>
-        /// Formats "&lt;T,CAN1,id,S|E,D,dlc,data&gt;\r\n" with the id in hex. IDs below 0x7FF are
-        /// marked S (standard), so 0x7FF itself is sent as E.
+        /// Formats "&lt;T,CAN1,id,S|E,D,dlc,data&gt;\r\n" with the id in hex. IDs up to 0x7FF are
+        /// marked S (standard), anything higher E.
         /// </summary>
         private string ConvertTalretorMessageToStringMessage(TALRETORMessage CANMsg)
         {
             string sendMessage = "<T,CAN1,";
             sendMessage += String.Format("{0:X}", (CANMsg.id));
-            if (CANMsg.id < 0x7FF)
+            if (CANMsg.id <= 0x7FF)
                 sendMessage += ",S,D,";
             else
                 sendMessage += ",E,D,";

@@ -1,7 +1,12 @@
+using Peak.Can.Basic;
 using priveRia.Communication;
 using priveRia.Flash;
+using priveRia.HardwareDriver;
 using priveRia.Model;
+using priveRia.Utils;
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -47,6 +52,102 @@ namespace WCU_Flash.Tests
             FlashUntilAdminModeIsOff(flashHandler, viewModel);
 
             Assert.All(viewModel.MuxDevices, unit => Assert.Equal(("Red", 0, 1), (unit.FlashingStatus, unit.SuccessCounter, unit.FailCounter)));
+        }
+
+        [Fact]
+        public void StopFlashDuringTheTransfer_EndsTheUnitsBeforeTransferExit()
+        {
+            ViewModel viewModel = new ViewModel();
+            FlashHandler flashHandler = NewFlashHandler(viewModel);
+            List<string> rows = new List<string>();
+            int sentSinceTransferData = -1;
+            flashHandler.OnProgrammingInfoUpdated += (sender, e) =>
+            {
+                rows.Add(e.Info.Message);
+                if (e.Info.Message == "Transfer Data")
+                {
+                    sentSinceTransferData = 0;
+                }
+            };
+            // The download request's last frame, then the first frame of the first package.
+            flashHandler.OnCANMessageTransmitted += (sender, e) =>
+            {
+                if (sentSinceTransferData >= 0 && ++sentSinceTransferData == 2)
+                {
+                    flashHandler.StopFlash();
+                }
+            };
+
+            FlashUntilAdminModeIsOff(flashHandler, viewModel);
+
+            Assert.All(viewModel.MuxDevices, unit => Assert.Equal("Red", unit.FlashingStatus));
+            Assert.DoesNotContain("Request Transfer Exit", rows);
+        }
+
+        [Fact]
+        public void ADriverImageOfWholePackages_FlashesGreen()
+        {
+            string driver = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".hex");
+            // 64 records of 16 bytes: one segment of exactly 1024 bytes.
+            File.WriteAllLines(driver, Enumerable.Range(0, 64).Select(line =>
+            {
+                byte[] record = new byte[] { 16, (byte)(line >> 4), (byte)(line << 4), 0 }.Concat(Enumerable.Range(0, 16).Select(i => (byte)(line + i))).ToArray();
+                return ":" + Convert.ToHexString(record) + ((byte)-record.Sum(b => b)).ToString("X2");
+            }).Append(":00000001FF"));
+
+            try
+            {
+                (int exitCode, string output) = Samples.Run("PCAN", "51", "500K", "7DF", Samples.Application, driver, "7E4:7EC");
+
+                Assert.Equal(0, exitCode);
+                Assert.Contains("1\tGreen\t1\t0", output);
+            }
+            finally
+            {
+                File.Delete(driver);
+            }
+        }
+
+        [Fact]
+        public void AChecksumThatTheUnitRefuses_EndsItRedAtThatStep()
+        {
+            ViewModel viewModel = new ViewModel();
+            FlashHandler flashHandler = NewFlashHandler(viewModel);
+            viewModel.MuxDevices.RemoveAt(1);
+            flashHandler.driverFile.Checksum = "0000";
+            List<string> rows = new List<string>();
+            flashHandler.OnProgrammingInfoUpdated += (sender, e) => rows.Add(e.Info.Message);
+            AutoResetEvent uploadFinished = new AutoResetEvent(false);
+            flashHandler.OnUploadFinished += (sender, e) => uploadFinished.Set();
+
+            // The checksum answer is awaited for 60 s.
+            flashHandler.StartFlash();
+            Assert.True(uploadFinished.WaitOne(90000));
+            flashHandler.StopFlash();
+
+            Assert.Equal("Red", viewModel.MuxDevices[0].FlashingStatus);
+            Assert.Contains("Compare Checksum", rows);
+            Assert.DoesNotContain("Erase memory 1", rows);
+        }
+
+        [Fact]
+        public void PcanDriver_ReportsItsOwnChannel_AndQueuesNoFrameFromAFailedRead()
+        {
+            PcanDriver driver = new PcanDriver("52", "500K");
+            Assert.Equal(TPCANStatus.PCAN_ERROR_OK, driver.GetStatus());
+
+            driver.Uninitialize("52");
+
+            Assert.Equal(TPCANStatus.PCAN_ERROR_INITIALIZE, driver.ReadMessage());
+            Assert.Empty(driver.IncomingMessageQueue);
+        }
+
+        [Fact]
+        public void EqualsFlash_ComparesASingleFrameWithALengthAboveSeven()
+        {
+            TALRETORMessage received = CanUtils.CreateTalreTorMessage(0x7E8, "0F01020304050607");
+
+            Assert.True(received.EqualsFlash(CanUtils.CreateTalreTorMessage(0x7E8, "0F01020304050607")));
         }
 
         [Fact]

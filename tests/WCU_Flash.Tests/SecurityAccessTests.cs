@@ -3,6 +3,9 @@ using priveRia.Flash;
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using WCU_Flash.Flash;
 using Xunit;
 
 namespace WCU_Flash.Tests
@@ -31,6 +34,22 @@ namespace WCU_Flash.Tests
             aesSeedKey.SetDllPath(KeyLibrary);
 
             Assert.Equal(new byte[] { 0xA5, 0xA6 }, aesSeedKey.EncryptRawDataToBytes_Managed(new byte[2], 1, "OR"));
+        }
+
+        [Fact]
+        public void CreateIsoTpMessages_PutsSevenBytesOrLessIntoOneSingleFrame()
+        {
+            IsoTpCanMessage frame = Assert.Single(IsoTpUtils.CreateIsoTpMessages(0x7E0, new byte[] { 0x27, 0x02, 0xA5 }, 122));
+
+            Assert.Equal(new byte[] { 0x03, 0x27, 0x02, 0xA5, 0, 0, 0, 0 }, frame.Data);
+        }
+
+        [Fact]
+        public async Task TransmitIsoTpMessagesAsync_StopsWhenNoFlowControlComesBeforeTheCancellation()
+        {
+            using CancellationTokenSource cancellation = new CancellationTokenSource(300);
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => IsoTpUtils.TransmitIsoTpMessagesAsync(0x7E0, 0x7E8, new byte[20], 122, cancellation.Token));
         }
 
         [Fact]

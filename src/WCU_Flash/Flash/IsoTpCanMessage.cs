@@ -38,10 +38,20 @@ namespace WCU_Flash.Flash
             int dataIndex = 0;
             int sequenceNumber = 1;
 
+            // Seven bytes or less fit a single frame: its PCI is the length, the data follows.
+            if (dataLength > 0 && dataLength <= MaxSingleFrameDataLength)
+            {
+                byte[] singleFrameData = new byte[8];
+                singleFrameData[0] = (byte)dataLength;
+                Array.Copy(data, 0, singleFrameData, 1, dataLength);
+                canMessages.Add(new IsoTpCanMessage(requestId, singleFrameData, IsoTpFrameType.SingleFrame));
+                return canMessages;
+            }
+
             while (remainingLength > 0)
             {
-                // Only the first pass has dataIndex 0, so exactly one first frame is built even
-                // for payloads of seven bytes or less; an empty payload yields no frames.
+                // Only the first pass has dataIndex 0, so exactly one first frame is built; an
+                // empty payload yields no frames.
                 if (dataIndex == 0)
                 {
                     // First Frame
@@ -89,11 +99,12 @@ namespace WCU_Flash.Flash
             {
                 TransmitMessage(message);
 
-                // Every first and consecutive frame waits for a reply whose first byte is 0x30
-                // before the next frame is queued.
-                if (message.FrameType == IsoTpFrameType.FirstFrame || message.FrameType == IsoTpFrameType.ConsecutiveFrame)
+                // The first frame waits for a reply whose first byte is 0x30 before the
+                // consecutive frames are queued. A cancelled wait ends the transfer.
+                if (message.FrameType == IsoTpFrameType.FirstFrame)
                 {
                     await ReceiveFlowControlMessageAsync(responseId, cancellationToken);
+                    cancellationToken.ThrowIfCancellationRequested();
                 }
             }
         }
@@ -121,8 +132,7 @@ namespace WCU_Flash.Flash
                 }
             }
 
-            // Cancellation returns null; the caller ignores the result and carries on with the
-            // next frame.
+            // Cancellation returns null; the caller then stops with the cancellation.
             return null;
         }
 

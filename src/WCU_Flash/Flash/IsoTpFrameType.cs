@@ -3,6 +3,7 @@ namespace WCU_Flash.Flash
     public enum IsoTpFrameType
     {
         FirstFrame,
-        ConsecutiveFrame
+        ConsecutiveFrame,
+        SingleFrame
     }
 }
