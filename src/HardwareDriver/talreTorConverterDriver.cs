@@ -149,17 +149,15 @@ namespace priveRia.HardwareDriver
             byte[] transmitArray = new byte[64];
             int dataLen = 10;
             transmitArray[0] = 0x57;
-            // Converting through the decimal string gives the plain byte value, here 10.
-            transmitArray[1] = Convert.ToByte(dataLen.ToString(), 10);
-            byte[] time = BitConverter.GetBytes(baundRate);
+            transmitArray[1] = Convert.ToByte(dataLen);
+            byte[] baudRateBytes = BitConverter.GetBytes(baundRate);
             // The adapter expects the most significant byte first. On a little-endian host, 500000
             // = 0x0007A120 is sent as 00 07 A1 20.
             if (BitConverter.IsLittleEndian)
-                Array.Reverse(time);
-            byte[] reverTime = time;
-            for (int i = 0; i < reverTime.Length; i++)
+                Array.Reverse(baudRateBytes);
+            for (int i = 0; i < baudRateBytes.Length; i++)
             {
-                transmitArray[2 + i] = reverTime[i];
+                transmitArray[2 + i] = baudRateBytes[i];
             }
             transmitArray[6] = command;
             transmitArray[7] = 0;
@@ -319,14 +317,13 @@ namespace priveRia.HardwareDriver
         private void SendMessageRoutine(byte[] transmitArray, TALRETORMessage message)
         {
             transmitArray[0] = 0x57;
-            transmitArray[1] = Convert.ToByte((message.dlc + 0x0E).ToString(), 10);//14
-            byte[] time = BitConverter.GetBytes(message.id);
+            transmitArray[1] = Convert.ToByte(message.dlc + 0x0E);//14
+            byte[] idBytes = BitConverter.GetBytes(message.id);
             if (BitConverter.IsLittleEndian)
-                Array.Reverse(time);
-            byte[] reverTime = time;
-            for (int i = 0; i < reverTime.Length; i++)
+                Array.Reverse(idBytes);
+            for (int i = 0; i < idBytes.Length; i++)
             {
-                transmitArray[2 + i] = reverTime[i];
+                transmitArray[2 + i] = idBytes[i];
             }
             // Only the low nibble of channel survives the shift and mask. Channel 1 gives 0x10.
             byte channelByte = (byte)((message.channel << 4) & 0xF0);
@@ -336,12 +333,12 @@ namespace priveRia.HardwareDriver
                 transmitArray[6] = (byte)(channelByte | 0x00);
             else
                 transmitArray[6] = (byte)(channelByte | 0x01);
-            transmitArray[7] = Convert.ToByte("0", 10);
+            transmitArray[7] = 0;
             var timeL = getTimeInterval(false, 200);
             transmitArray[8] = timeL[2];
             transmitArray[9] = timeL[3];
 
-            transmitArray[10] = Convert.ToByte((message.dlc).ToString(), 10);
+            transmitArray[10] = Convert.ToByte(message.dlc);
             // The copy uses data.Length rather than dlc. The terminator bytes are then written at
             // 11 + dlc and may overwrite data bytes beyond dlc.
             for (int i = 0; i < message.data.Length; i++)
@@ -382,7 +379,7 @@ namespace priveRia.HardwareDriver
             SendMessageRoutine(transmitArray, message);
 
             // The index must be between 0 and 255, or Convert.ToByte throws.
-            transmitArray[7] = Convert.ToByte((messageIndex).ToString(), 10);
+            transmitArray[7] = Convert.ToByte(messageIndex);
             var timeL = getTimeInterval(true, timeInterval);
             transmitArray[8] = timeL[2];
             transmitArray[9] = timeL[3];
@@ -475,7 +472,7 @@ namespace priveRia.HardwareDriver
                                             System.Buffer.BlockCopy(inbuffer, i, remainingQArray, 0, remainingQArray.Length);
                                             break;
                                         }
-                                        if (IsCan == true)
+                                        if (IsCan)
                                         {
                                             remainingQArray = null;
                                             // The checksum is the XOR of bytes i+1 through
@@ -494,14 +491,14 @@ namespace priveRia.HardwareDriver
                                                 return;
                                             }
                                             TALRETORMessage CANMesg = new TALRETORMessage();
-                                            if (isExtended == true)
+                                            if (isExtended)
                                             {
                                                 CANMesg.id = inbuffer[i + 2];
                                                 CANMesg.id = (CANMesg.id << 8) | inbuffer[i + 3];
                                                 CANMesg.id = (CANMesg.id << 8) | inbuffer[i + 4];
                                                 CANMesg.id = (CANMesg.id << 8) | inbuffer[i + 5];
                                                 CANMesg.type = TALRETORMessageType.TALRETOR_MESSAGE_EXTENDED;
-                                                CANMesg.channel = IsCan1 == true ? 0 : 1;
+                                                CANMesg.channel = IsCan1 ? 0 : 1;
                                                 CANMesg.timestamp = inbuffer[i + 6];
                                                 CANMesg.timestamp = (CANMesg.timestamp << 8) | inbuffer[i + 7];
                                                 CANMesg.timestamp = (CANMesg.timestamp << 8) | inbuffer[i + 8];
@@ -518,7 +515,7 @@ namespace priveRia.HardwareDriver
                                                 CANMesg.id = inbuffer[i + 2];
                                                 CANMesg.id = (CANMesg.id << 8) | inbuffer[i + 3];
                                                 CANMesg.type = TALRETORMessageType.TALRETOR_MESSAGE_STANDARD;
-                                                CANMesg.channel = IsCan1 == true ? 0 : 1;
+                                                CANMesg.channel = IsCan1 ? 0 : 1;
                                                 CANMesg.timestamp = inbuffer[i + 4];
                                                 CANMesg.timestamp = (CANMesg.timestamp << 8) | inbuffer[i + 5];
                                                 CANMesg.timestamp = (CANMesg.timestamp << 8) | inbuffer[i + 6];
@@ -548,8 +545,8 @@ namespace priveRia.HardwareDriver
                                                 pushMsg(CANMesg_Identifier);
                                                 CANMesg_Identifier = new TALRETORMessage { id = 0x58, dlc = 4 };
                                             }
-                                            byte tRNbyte = inbuffer[i + 2];
-                                            byte rYCbyte = inbuffer[i + 3];
+                                            byte transmitErrorCounter = inbuffer[i + 2];
+                                            byte receiveErrorCounter = inbuffer[i + 3];
                                             byte typeByte = inbuffer[i + 4];
                                             string channelS = ((inbuffer[i + 6] & 0xF0) >> 4) == 1 ? "CAN2" : "CAN1";
                                             // The error counters are checked from most to least
@@ -557,17 +554,17 @@ namespace priveRia.HardwareDriver
                                             // frame: 255 on receive means bus-off, 128 or more
                                             // means error passive, and 96 or more means error
                                             // warning.
-                                            if (rYCbyte >= 255)
+                                            if (receiveErrorCounter >= 255)
                                             {
                                                 CANMesg_Identifier.frameType = "BUSOFF " + channelS;
                                                 pushMsg(CANMesg_Identifier);
                                             }
-                                            else if (tRNbyte >= 128 || rYCbyte >= 128)
+                                            else if (transmitErrorCounter >= 128 || receiveErrorCounter >= 128)
                                             {
                                                 CANMesg_Identifier.frameType = "ERROR PASSIVE! " + channelS;
                                                 pushMsg(CANMesg_Identifier);
                                             }
-                                            else if (tRNbyte >= 96 || rYCbyte >= 96)
+                                            else if (transmitErrorCounter >= 96 || receiveErrorCounter >= 96)
                                             {
                                                 CANMesg_Identifier.frameType = "ERROR WARNING! " + channelS;
                                                 pushMsg(CANMesg_Identifier);
@@ -659,19 +656,13 @@ namespace priveRia.HardwareDriver
                                             {
                                                 idBytes[j] = inbuffer[i + j + 2];
                                             }
-                                            byte[] reverTime = new byte[4];
                                             Array.Reverse(idBytes);
-                                            Array.Copy(idBytes, reverTime, 4);
-                                            uint timeValue = BitConverter.ToUInt32(reverTime, 0);
+                                            uint idValue = BitConverter.ToUInt32(idBytes, 0);
 
 
-                                            byte idByte = 0x00;
-                                            for (int j = 0; j < 1; j++)
-                                            {
-                                                idByte = inbuffer[i + j + 6];
-                                            }
-                                            byte channelByte = (byte)((idByte >> 4) & 0x0F);
-                                            byte typeByte = (byte)(idByte & 0x0F);
+                                            byte channelTypeByte = inbuffer[i + 6];
+                                            byte channelByte = (byte)((channelTypeByte >> 4) & 0x0F);
+                                            byte typeByte = (byte)(channelTypeByte & 0x0F);
                                             switch (channelByte)
                                             {
                                                 case 0x00:
@@ -700,7 +691,7 @@ namespace priveRia.HardwareDriver
 
                                             // A channel/type byte of 0x20 or 0x21 is flagged as an
                                             // error frame in Comment.
-                                            if (idByte == 0x20 || idByte == 0x21)
+                                            if (channelTypeByte == 0x20 || channelTypeByte == 0x21)
                                             {
                                                 CANMesg.Comment = "error";
                                             }
@@ -713,11 +704,9 @@ namespace priveRia.HardwareDriver
                                             }
 
 
-                                            var reverTimeMilliSec = new byte[2];
                                             Array.Reverse(timeStampMilliSec);
-                                            Array.Copy(timeStampMilliSec, reverTimeMilliSec, 2);
 
-                                            uint timeValue2 = BitConverter.ToUInt16(reverTimeMilliSec, 0);
+                                            uint subTimestamp = BitConverter.ToUInt16(timeStampMilliSec, 0);
 
 
                                             var timeStampLocal = new byte[4];
@@ -728,11 +717,10 @@ namespace priveRia.HardwareDriver
 
 
                                             Array.Reverse(timeStampLocal);
-                                            Array.Copy(timeStampLocal, reverTime, 4);
-                                            uint timeValueLocal = BitConverter.ToUInt32(reverTime, 0);
+                                            uint mainTimestamp = BitConverter.ToUInt32(timeStampLocal, 0);
                                             // The combined timestamp is main × 10 + sub / 100. For
                                             // example, main 5 and sub 250 give 52.
-                                            CANMesg.timestamp = timeValueLocal * 10 + timeValue2 / 100;
+                                            CANMesg.timestamp = mainTimestamp * 10 + subTimestamp / 100;
 
 
                                             byte dlc = inbuffer[i + 13];
@@ -746,7 +734,7 @@ namespace priveRia.HardwareDriver
                                             {
                                                 CANMesg.data[j] = inbuffer[j + i + 14];
                                             }
-                                            CANMesg.id = timeValue;
+                                            CANMesg.id = idValue;
 
 
                                             incomingMessageQueue.Enqueue(CANMesg);
