@@ -383,10 +383,10 @@ namespace priveRia.Flash
                 // Number of packages in the segment, rounded up. For example, if MaxLastPackageSize
                 // were 1024 and DataLength 2304, this gives 3 packages, and the last one carries the
                 // remaining 256 bytes; 2048 bytes give 2 full packages.
-                int lastPackageLength = (segment.DataLength + FlashProtocol.MaxLastPackageSize - 1) / FlashProtocol.MaxLastPackageSize;
-                int messageLenghtTotal = 0x402;
+                int packageCount = (segment.DataLength + FlashProtocol.MaxLastPackageSize - 1) / FlashProtocol.MaxLastPackageSize;
+                int messageLenghtTotal = FlashProtocol.MaxPackageSize;
                 int msgCounterFc = 0, messageLenghtTotalCounter = 0;
-                int lastpackagecounter = 1;
+                int packageCounter = 1;
                 int lastpacketlength = 0;
 
                 InformProgrammingInfoEventSubscribers(timer.Elapsed, "Request Download");
@@ -395,8 +395,7 @@ namespace priveRia.Flash
                 if (index == 1)
                 {
                     // For the application, the start address is split across frames: 4 hex
-                    // characters in the first frame, the next 2 in the consecutive frame at line
-                    // 357.
+                    // characters in the first frame, the next 2 in the consecutive frame below.
                     requestDownload.TransmitMessage.HexStringData = "100B34004400" + segment.StartAddress.Substring(0, 4);
                     TransmitMessage(requestDownload, true, 10, RESPONSE_TIMEOUT);
                     InformProgrammingInfoEventSubscribers(timer.Elapsed, "Transfer Data");
@@ -418,15 +417,15 @@ namespace priveRia.Flash
 
                 // Length of the last package's transfer request: the data of the last package plus
                 // two bytes. The two bytes are the "36" and block-counter bytes written ahead of
-                // the data. With the example above this is 256 + 2 = 258. Full packages use 0x402,
-                // which is 1024 + 2 on the same rule.
+                // the data. With the example above this is 256 + 2 = 258. Full packages use
+                // MaxPackageSize, 1024 + 2 on the same rule.
                 lastpacketlength = (segment.DataLength - 1) % FlashProtocol.MaxLastPackageSize + 1 + 2;
 
                 try
                 {
-                    for (; lastpackagecounter <= lastPackageLength; lastpackagecounter++)
+                    for (; packageCounter <= packageCount; packageCounter++)
                     {
-                        if (lastpackagecounter == lastPackageLength)
+                        if (packageCounter == packageCount)
                         {
                             messageLenghtTotal = lastpacketlength;
                         }
@@ -435,12 +434,12 @@ namespace priveRia.Flash
                         // as a first frame followed by consecutive frames.
                         if (messageLenghtTotal > 7)
                         {
-                            Queue<string> dataqueue = GetDataQueueOfPackage(segment.Packages[lastpackagecounter - 1]);
+                            Queue<string> dataqueue = GetDataQueueOfPackage(segment.Packages[packageCounter - 1]);
                             requestDownload = FlashProtocol.GetTransferDataStart(requestId, responseId);
                             // First frame: "1", a 12-bit length in three hex digits, "36", the
                             // block counter modulo 256, then the first 4 data bytes taken from the
                             // queue.
-                            requestDownload.TransmitMessage.HexStringData = "1" + Convert.ToString(messageLenghtTotal, 16).PadLeft(3, '0') + "36" + Convert.ToString((lastpackagecounter) % 256, 16).PadLeft(2, '0') + dataqueue.Dequeue();
+                            requestDownload.TransmitMessage.HexStringData = "1" + Convert.ToString(messageLenghtTotal, 16).PadLeft(3, '0') + "36" + Convert.ToString(packageCounter % 256, 16).PadLeft(2, '0') + dataqueue.Dequeue();
                             TransmitMessage(requestDownload, true, 0, RESPONSE_TIMEOUT);
 
                             requestDownload = FlashProtocol.GetTransferDataContinue(requestId, responseId);
@@ -495,7 +494,7 @@ namespace priveRia.Flash
                             // The last frame of a package waits for "0476" plus the block counter.
                             // HandleTalreTorMessage releases on any single frame starting with
                             // "0476".
-                            requestDownload.ResponseMessage.HexStringData = "0476" + Convert.ToString(lastpackagecounter, 16).PadLeft(2, '0');
+                            requestDownload.ResponseMessage.HexStringData = "0476" + Convert.ToString(packageCounter, 16).PadLeft(2, '0');
                             requestDownload.TransmitType = TransmitType.ResponseNecessary;
 
                             TransmitMessage(requestDownload, true, 0, RESPONSE_TIMEOUT);
@@ -503,8 +502,8 @@ namespace priveRia.Flash
                         else
                         {
                             requestDownload = FlashProtocol.GetTransferDataStart(requestId, responseId);
-                            requestDownload.TransmitMessage.HexStringData = Convert.ToString(messageLenghtTotal, 16).PadLeft(2, '0') + "36" + Convert.ToString((lastpackagecounter) % 256, 16).PadLeft(2, '0') + segment.Packages[lastpackagecounter - 1];
-                            requestDownload.ResponseMessage.HexStringData = "0476" + Convert.ToString(lastpackagecounter, 16).PadLeft(2, '0');
+                            requestDownload.TransmitMessage.HexStringData = Convert.ToString(messageLenghtTotal, 16).PadLeft(2, '0') + "36" + Convert.ToString(packageCounter % 256, 16).PadLeft(2, '0') + segment.Packages[packageCounter - 1];
+                            requestDownload.ResponseMessage.HexStringData = "0476" + Convert.ToString(packageCounter, 16).PadLeft(2, '0');
                             requestDownload.TransmitType = TransmitType.ResponseNecessary;
 
                             TransmitMessage(requestDownload, true, 1, RESPONSE_TIMEOUT);
