@@ -63,16 +63,15 @@ namespace priveRia.HardwareDriver
         public TPCANStatus Initialize(string pcanDeviceName, string strBaudrate)
         {
             m_PcanHandle = Convert.ToUInt16(pcanDeviceName, 16);
-            GetBaudRate(strBaudrate);
             m_ReceiveEvent = new AutoResetEvent(false);
             // The channel handle comes from a hex string. The ISA type, I/O port 0x100 and
             // interrupt 3 are passed along with the bit rate.
-            TPCANStatus stsResult = PCANBasic.Initialize(m_PcanHandle, GetBaudRate(strBaudrate), TPCANType.PCAN_TYPE_ISA, Convert.ToUInt32("0100", 16), 3);
+            TPCANStatus stsResult = PCANBasic.Initialize(m_PcanHandle, GetBaudRate(strBaudrate), TPCANType.PCAN_TYPE_ISA, 0x100, 3);
 
             StartTimer();
             // Only an illegal-hardware result marks the adapter invalid. Other failures still
             // count as valid hardware, and the receive timer is started in every case.
-            if (stsResult.ToString() != "PCAN_ERROR_ILLHW")
+            if (stsResult != TPCANStatus.PCAN_ERROR_ILLHW)
             {
                 _isHwValid = true;
             }
@@ -186,32 +185,32 @@ namespace priveRia.HardwareDriver
             {
                 if (idString.ElementAt(0) == '0')
                 {
-                    idFixed = "8" + idString.Substring(1, idString.Length - 1);
+                    idFixed = "8" + idString.Substring(1);
                 }
                 else if (idString.ElementAt(0) == '1')
                 {
-                    idFixed = "9" + idString.Substring(1, idString.Length - 1);
+                    idFixed = "9" + idString.Substring(1);
                 }                
             }
             else if(idString.Length == 7)
             {
-                idFixed = "8" + idString.Substring(0, idString.Length);
+                idFixed = "8" + idString;
             }
             else if(idString.Length == 6)
             {
-                idFixed = "80" + idString.Substring(0, idString.Length);
+                idFixed = "80" + idString;
             }
             else if(idString.Length == 5)
             {
-                idFixed = "800" + idString.Substring(0, idString.Length);
+                idFixed = "800" + idString;
             }
             else if(idString.Length == 4)
             {
-                idFixed = "8000" + idString.Substring(0, idString.Length);
+                idFixed = "8000" + idString;
             }
             else if(idString.Length == 3)
             {
-                idFixed = "80000" + idString.Substring(0, idString.Length);
+                idFixed = "80000" + idString;
             }
 
             return idFixed;
