@@ -103,18 +103,11 @@ namespace priveRia.HardwareDriver
         }
         private void OpenPort()
         {
-            try
-            {
-                _serialPort.Open();
-                _serialPort.DiscardOutBuffer();
-                _serialPort.DiscardInBuffer();
-                // The returned task is not awaited, so no delay actually happens here.
-                Task.Delay(10);
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            _serialPort.Open();
+            _serialPort.DiscardOutBuffer();
+            _serialPort.DiscardInBuffer();
+            // The returned task is not awaited, so no delay actually happens here.
+            Task.Delay(10);
         }
         /// <summary>
         /// Resets the counters, unhooks the comport reader, closes the port and stops both timers.

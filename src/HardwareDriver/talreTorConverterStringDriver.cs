@@ -40,8 +40,8 @@ namespace priveRia.HardwareDriver
         readonly StopBits _stopBits = StopBits.One;
         readonly int _readBufferSize = 32000;
         readonly string _portName;
-        public ConcurrentQueue<char> charReceivedDequeueMessage { get; set; }
-        public int receivedDataCount { get; set; }
+        public ConcurrentQueue<char> receivedCharQueue { get; set; }
+        public int frameDepth { get; set; }
         public string CanBaudRate { get; set; }
         public ConcurrentQueue<TALRETORMessage> incomingMessageQueue { get; set; }
         Thread mergeSplittedDataThread;
@@ -50,15 +50,15 @@ namespace priveRia.HardwareDriver
         /// Only ever waited on with a 10 ms timeout. It acts as the poll interval of the merge
         /// loop, because nothing in this file calls Set on it. It exists before the port opens.
         /// </summary>
-        private readonly AutoResetEvent _AREvt = new AutoResetEvent(false);
+        private readonly AutoResetEvent _pollWaitEvent = new AutoResetEvent(false);
         public talreTorConverterStringDriver(string comportName, string canBaudRate)
         {
             _portName = comportName;
             CanBaudRate = canBaudRate;
-            receivedDataCount = 0;
+            frameDepth = 0;
             incomingMessageQueue = new ConcurrentQueue<TALRETORMessage>();
 
-            charReceivedDequeueMessage = new ConcurrentQueue<char>();
+            receivedCharQueue = new ConcurrentQueue<char>();
             // Open subscribes this handler again only after taking this subscription off, so
             // ReadMessageEventHandler runs once per DataReceived event.
             _serialPort.DataReceived += ReadMessageEventHandler;
@@ -109,21 +109,14 @@ namespace priveRia.HardwareDriver
         #region helper_functions
         private void OpenPort()
         {
-            try
+            Thread.Sleep(250);
+            _serialPort.Open();
+            if (_serialPort.IsOpen)
             {
-                Thread.Sleep(250);
-                _serialPort.Open();
-                if (_serialPort.IsOpen)
-                {
-                    // Configures CAN1 with the bus rate right after opening, for example
-                    // "<C,CAN1,500000>". Any echoed reply that contains "C,CAN1" is discarded in
-                    // HandleTALRETORMessage.
-                    _serialPort.WriteLine("<C,CAN1," + ConvertCanBaudRateString(CanBaudRate) + ">");
-                }
-            }
-            catch (Exception ex)
-            {
-                throw;
+                // Configures CAN1 with the bus rate right after opening, for example
+                // "<C,CAN1,500000>". Any echoed reply that contains "C,CAN1" is discarded in
+                // HandleTALRETORMessage.
+                _serialPort.WriteLine("<C,CAN1," + ConvertCanBaudRateString(CanBaudRate) + ">");
             }
         }
         private string ConvertCanBaudRateString(string canBaudRate)
@@ -175,7 +168,7 @@ namespace priveRia.HardwareDriver
                 var messageArr = message.Replace("\\n", "").ToCharArray();
                 foreach (var item in messageArr)
                 {
-                    charReceivedDequeueMessage.Enqueue(item);
+                    receivedCharQueue.Enqueue(item);
                 }
                 // The merge loop is started lazily on the first received data and runs for the
                 // life of the object, on a background thread that does not keep the process alive.
@@ -191,7 +184,7 @@ namespace priveRia.HardwareDriver
             }
         }
         /// <summary>
-        /// Endless loop that rebuilds frames from the character queue. receivedDataCount acts as a
+        /// Endless loop that rebuilds frames from the character queue. frameDepth is the
         /// nesting depth: '&lt;' opens a new fragment at depth+1, '&gt;' completes and dispatches
         /// the current one, and spaces are dropped. Characters outside any '&lt;' … '&gt;' are
         /// discarded.
@@ -204,42 +197,42 @@ namespace priveRia.HardwareDriver
                 char tempChar = ' ';
                 while (true)
                 {
-                    while (charReceivedDequeueMessage.Count > 0)
+                    while (receivedCharQueue.Count > 0)
                     {
-                        charReceivedDequeueMessage.TryDequeue(out tempChar);
+                        receivedCharQueue.TryDequeue(out tempChar);
                         if (tempChar != ' ')
                         {
                             if (tempChar == '<')
                             {
-                                receivedDataCount++;
+                                frameDepth++;
                             }
-                            if (receivedDataCount > 0 && tempChar != '>')
+                            if (frameDepth > 0 && tempChar != '>')
                             {
-                                if (!messageFragmentDictionary.ContainsKey(receivedDataCount))
+                                if (!messageFragmentDictionary.ContainsKey(frameDepth))
                                 {
-                                    messageFragmentDictionary[receivedDataCount] = "";
+                                    messageFragmentDictionary[frameDepth] = "";
                                 }
-                                messageFragmentDictionary[receivedDataCount] += tempChar;
+                                messageFragmentDictionary[frameDepth] += tempChar;
                             }
 
-                            if (tempChar == '>' && receivedDataCount != 0)
+                            if (tempChar == '>' && frameDepth != 0)
                             {
-                                messageFragmentDictionary[receivedDataCount] += tempChar;
+                                messageFragmentDictionary[frameDepth] += tempChar;
                                 // A frame whose handling fails is dropped; the loop goes on.
                                 try
                                 {
-                                    HandleTALRETORMessage(messageFragmentDictionary[receivedDataCount]);
+                                    HandleTALRETORMessage(messageFragmentDictionary[frameDepth]);
                                 }
                                 catch (Exception ex)
                                 {
                                 }
-                                messageFragmentDictionary.Remove(receivedDataCount);
-                                receivedDataCount--;
+                                messageFragmentDictionary.Remove(frameDepth);
+                                frameDepth--;
                             }
 
                         }
                     }
-                    _AREvt.WaitOne(10, true);
+                    _pollWaitEvent.WaitOne(10, true);
                 }
             }
             catch (Exception ex)
@@ -294,7 +287,7 @@ namespace priveRia.HardwareDriver
         private string ConvertTalretorMessageToStringMessage(TALRETORMessage CANMsg)
         {
             string sendMessage = "<T,CAN1,";
-            sendMessage += String.Format("{0:X}", (CANMsg.id));
+            sendMessage += String.Format("{0:X}", CANMsg.id);
             if (CANMsg.id <= 0x7FF)
                 sendMessage += ",S,D,";
             else
