@@ -152,9 +152,7 @@ namespace priveRia.File_Operation
             var segmentBytes = StringToByteArray(segmentData.ToString());
             uint deviceCrc = Crc16.ComputeChecksum(Crc16Algorithm.Dnp, segmentBytes);
             Console.WriteLine("Segment of bytes CRC: {0:X8}", deviceCrc);
-            // The checksum is computed a second time instead of returning deviceCrc. Both calls
-            // give the same value.
-            return Crc16.ComputeChecksum(Crc16Algorithm.Dnp, segmentBytes);
+            return deviceCrc;
         }
 
         /// <summary>
@@ -203,7 +201,7 @@ namespace priveRia.File_Operation
 
             for (var i = 0; i < 16; i++)
             {
-                chkCode[15 - i] = genPoly[i] ? true : false;
+                chkCode[15 - i] = genPoly[i];
             }
 
             chkCode[16] = false;
